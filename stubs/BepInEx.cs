@@ -125,14 +125,13 @@ namespace BepInEx.Configuration
         internal T value;
         public string Section { get; }
         public string Key { get; }
-        public T DefaultValue { get; }
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue)
         {
             this.file = file;
             Section = section;
             Key = key;
-            DefaultValue = value = defaultValue;
+            value = defaultValue;
         }
 
         /// <summary>Setting the value saves the file.</summary>
