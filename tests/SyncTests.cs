@@ -40,9 +40,10 @@ public class SyncTests
         {
             var chunk = new byte[65536];
             while (client.Available > 0) buffer.AddRange(chunk.Take(client.GetStream().Read(chunk)));
-            while (buffer.Count >= 4 && buffer.Count >= 4 + BinaryPrimitives.ReadInt32LittleEndian(buffer.ToArray()))
+            while (buffer.Count >= 4)
             {
                 int len = BinaryPrimitives.ReadInt32LittleEndian(buffer.ToArray());
+                if (buffer.Count < 4 + len) break;
                 Got.Add(buffer.Skip(10).Take(len - 6).ToArray());
                 buffer.RemoveRange(0, 4 + len);
             }
