@@ -40,6 +40,7 @@ public class SprayManager : MonoBehaviour
     private Prepared armed;
     private readonly Dictionary<string, Prepared> prepared = new();
     private readonly Dictionary<string, Texture2D> textures = new();     // by content hash
+    private readonly Dictionary<string, Material> materials = new();     // by content hash, shared by its sprays
     private readonly Dictionary<string, byte[]> pngBytes = new();        // by content hash (for forwarding)
     private readonly Dictionary<string, List<PendingSpray>> pending = new(); // by hash, waiting on image
     private readonly HashSet<string> sentHashes = new();                 // images I've broadcast already
@@ -430,7 +431,8 @@ public class SprayManager : MonoBehaviour
         go.transform.rotation = Quaternion.LookRotation(-s.Normal, s.Up);
         go.transform.localScale = new Vector3(s.Size * aspect, s.Size, 1f);
         var r = go.GetComponent<MeshRenderer>();
-        r.material = MakeMaterial(tex);
+        if (!materials.TryGetValue(hash, out var mat)) materials[hash] = mat = MakeMaterial(tex);
+        r.material = mat;
         r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         r.receiveShadows = false;
 

@@ -71,6 +71,7 @@ public class SprayTests
         Assert.Equal("You have no sprays to remove", Hud);
         for (int i = 0; i < 3; i++) Press(KeyCode.F);
         var made = Sprays;
+        Assert.Single(made.Select(g => g.GetComponent<MeshRenderer>().material).Distinct()); // one material per image, not per spray
         Press(KeyCode.C);
         Assert.Equal(made.Take(2), Sprays);
         Assert.Equal("Removed your latest spray", Hud);
