@@ -15,7 +15,7 @@ internal static class PngCodec
 
     // ---------- Decode ----------
 
-    public static bool TryDecode(byte[] data, int maxDim, out int width, out int height, out UnityEngine.Color32[] pixels, out string error)
+    public static bool TryDecode(byte[] data, int maxDim, out int width, out int height, out Color32[] pixels, out string error)
     {
         width = height = 0;
         pixels = null;
@@ -26,7 +26,7 @@ internal static class PngCodec
 
     private static bool Fail(out string error, string msg) { error = msg; return false; }
 
-    private static bool DecodeInner(byte[] data, int maxDim, out int width, out int height, out UnityEngine.Color32[] pixels, out string error)
+    private static bool DecodeInner(byte[] data, int maxDim, out int width, out int height, out Color32[] pixels, out string error)
     {
         width = height = 0;
         pixels = null;
@@ -98,7 +98,7 @@ internal static class PngCodec
         int bpp = channels * depth;
         // Sub-byte depths still use a filter offset of one byte. For 16-bit RGBA, the offset is 8
         // bytes.
-        int bpp3 = Math.Max(1, bpp / 8);                 // filter offset in bytes (min 1)
+        int filterOffset = Math.Max(1, bpp / 8);         // in bytes (min 1)
         int rowBytes = (int)(((long)w * bpp + 7) / 8);   // bytes per scanline w/o filter byte
         long rawSize = (long)(rowBytes + 1) * h;
         // The 64 MiB cap bounds the inflate buffer, independent of maxDim.
@@ -130,9 +130,9 @@ internal static class PngCodec
             {
                 // Unfiltering works in place, so `up` and `left` read bytes that have already been
                 // reconstructed.
-                int a = i >= bpp3 ? raw[cur + i - bpp3] : 0;   // left
+                int a = i >= filterOffset ? raw[cur + i - filterOffset] : 0;   // left
                 int b = prev >= 0 ? raw[prev + i] : 0;         // up
-                int c = (i >= bpp3 && prev >= 0) ? raw[prev + i - bpp3] : 0; // up-left
+                int c = (i >= filterOffset && prev >= 0) ? raw[prev + i - filterOffset] : 0; // up-left
                 int x = raw[cur + i];
                 switch (filter)
                 {
@@ -148,7 +148,7 @@ internal static class PngCodec
             }
         }
 
-        var px = new UnityEngine.Color32[w * h];
+        var px = new Color32[w * h];
         // For 16-bit samples, only the first, most significant byte is kept.
         int step = depth >= 8 ? depth / 8 : 0; // bytes per channel sample (depth 16 -> high byte)
         int indexMask = (1 << Math.Min(depth, 8)) - 1;
@@ -193,7 +193,7 @@ internal static class PngCodec
                         a = (byte)Sample(raw, rs, x, 3, 4, depth, step);
                         break;
                 }
-                px[outY + x] = new UnityEngine.Color32(r, g, b, a);
+                px[outY + x] = new Color32(r, g, b, a);
             }
         }
         width = w;
@@ -228,11 +228,11 @@ internal static class PngCodec
 
     // ---------- Resize (aspect-preserving downscale, alpha-weighted box filter) ----------
 
-    public static UnityEngine.Color32[] Resize(UnityEngine.Color32[] src, int sw, int sh, int dw, int dh)
+    public static Color32[] Resize(Color32[] src, int sw, int sh, int dw, int dh)
     {
         // Equal sizes return the same array instance, not a copy.
         if (sw == dw && sh == dh) return src;
-        var dst = new UnityEngine.Color32[dw * dh];
+        var dst = new Color32[dw * dh];
         for (int dy = 0; dy < dh; dy++)
         {
             int y0 = (int)((long)dy * sh / dh);
@@ -255,9 +255,9 @@ internal static class PngCodec
                         a += alpha; count++;
                     }
                 if (a > 0 && count > 0)
-                    dst[dy * dw + dx] = new UnityEngine.Color32((byte)(r / a + 0.5), (byte)(g / a + 0.5), (byte)(b / a + 0.5), (byte)(a / count + 0.5));
+                    dst[dy * dw + dx] = new Color32((byte)(r / a + 0.5), (byte)(g / a + 0.5), (byte)(b / a + 0.5), (byte)(a / count + 0.5));
                 else
-                    dst[dy * dw + dx] = new UnityEngine.Color32(0, 0, 0, 0);
+                    dst[dy * dw + dx] = new Color32(0, 0, 0, 0);
             }
         }
         return dst;
@@ -265,7 +265,7 @@ internal static class PngCodec
 
     // ---------- Encode (RGBA8, no interlace, filter 1 on every row) ----------
 
-    public static byte[] Encode(int w, int h, UnityEngine.Color32[] px)
+    public static byte[] Encode(int w, int h, Color32[] px)
     {
         int rowBytes = w * 4;
         var raw = new byte[(rowBytes + 1) * h];
@@ -318,12 +318,9 @@ internal static class PngCodec
         s.Write(data, 0, data.Length);
         // The PNG CRC covers the chunk type and data but not the length field. The initial value
         // is inverted and so is the result.
-        uint crc = Crc(Crc(u32Max, tb), data) ^ u32Max;
+        uint crc = Crc(Crc(uint.MaxValue, tb), data) ^ uint.MaxValue;
         var c = new byte[4]; WriteInt(c, 0, (int)crc); s.Write(c, 0, 4);
     }
-
-    // -1 spelled as an explicit unsigned 32-bit initial value (0xFFFFFFFF)
-    private const uint u32Max = unchecked((uint)-1);
 
     private static uint[] crcTable;
     private static uint Crc(uint c, byte[] buf)
@@ -340,7 +337,7 @@ internal static class PngCodec
             }
             crcTable = table;
         }
-        foreach (byte b in buf) c = crcTable[(int)((c ^ b) & 0xFF)] ^ (c >> 8);
+        foreach (byte b in buf) c = crcTable[(c ^ b) & 0xFF] ^ (c >> 8);
         return c;
     }
 }
