@@ -5,11 +5,7 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using System;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 using UnityEngine;
-using UnityEngine.Networking;
-using Rewired;
 
 namespace BigWalkSprays
 {

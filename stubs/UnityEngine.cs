@@ -390,11 +390,6 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off }
 }
 
-namespace UnityEngine.SceneManagement
-{
-    public static class SceneManager { } // the plugin only names the namespace; a namespace needs a type
-}
-
 namespace UnityEngine.Networking
 {
     /// <summary>Loads a local file (file:// URI) in SendWebRequest and is done at once.</summary>
