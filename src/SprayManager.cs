@@ -281,7 +281,7 @@ public class SprayManager : MonoBehaviour
         {
             // Shouldn't happen (only the armed spray's in flight at a time, and it gets polled before you can arm another) - but safer to abort a stale one than leak an undisposed request.
             if (jpgReq != null) { try { jpgReq.Abort(); jpgReq.Dispose(); } catch { } jpgReq = null; }
-            jpgReq = UnityWebRequestTexture.GetTexture(new System.Uri(Path.GetFullPath(p.Path)).AbsoluteUri);
+            jpgReq = UnityWebRequestTexture.GetTexture(new Uri(Path.GetFullPath(p.Path)).AbsoluteUri);
             jpgReq.SendWebRequest();
             jpgTarget = p;
         }
@@ -339,7 +339,7 @@ public class SprayManager : MonoBehaviour
 
         var shrunk = opx; // default: pixels of the small image to use, may stay the original
 
-        void TryResult(byte[] png, int iw, int ih, Color32[] pix) { pngSend = png; w = iw; h = ih; shrunk = pix; }
+        void UseResult(byte[] png, int iw, int ih, Color32[] pix) { pngSend = png; w = iw; h = ih; shrunk = pix; }
 
         if (rawPng != null && Math.Max(ow, oh) <= MaxDim && rawPng.Length <= MaxImageBytes)
         {
@@ -355,7 +355,7 @@ public class SprayManager : MonoBehaviour
                 int nw = Math.Max(1, (int)(ow * s)), nh = Math.Max(1, (int)(oh * s));
                 var resized = PngCodec.Resize(opx, ow, oh, nw, nh);
                 var png = PngCodec.Encode(nw, nh, resized);
-                if (png.Length <= MaxImageBytes) { TryResult(png, nw, nh, resized); break; }
+                if (png.Length <= MaxImageBytes) { UseResult(png, nw, nh, resized); break; }
             }
         }
 
@@ -673,7 +673,7 @@ public class SprayManager : MonoBehaviour
         if (holders.ContainsKey(key) || clipReqs.ContainsKey(key)) return;
         try
         {
-            var req = UnityWebRequestMultimedia.GetAudioClip(new System.Uri(Path.GetFullPath(path)).AbsoluteUri, TypeFor(path));
+            var req = UnityWebRequestMultimedia.GetAudioClip(new Uri(Path.GetFullPath(path)).AbsoluteUri, TypeFor(path));
             req.SendWebRequest();
             clipReqs[key] = req;
         }
